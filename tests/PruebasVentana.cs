@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -32,7 +33,12 @@ public sealed class PruebasVentana : IDisposable
 
     public void Dispose()
     {
-        foreach (var v in ventanas) v.Dispose();
+        foreach (var v in ventanas)
+        {
+            // el ícono de bandeja se quita en este hilo; su finalizador, en otro, traba a Mono
+            ((NotifyIcon)Campo(v, "bandeja")).Dispose();
+            v.Dispose();
+        }
         string pid = Path.Combine(Datos, "api.pid");
         if (File.Exists(pid))
         {
@@ -192,16 +198,41 @@ public sealed class PruebasVentana : IDisposable
         }
     }
 
-    [Fact]
-    public void ArchivoDeModo_ClienteYServidor()
+    // Contesta los diálogos que abra la bandeja: escribe la URL, pulsa Guardar y cierra los avisos.
+    static IDisposable ContestarDialogos(string url)
     {
+        var reloj = new System.Windows.Forms.Timer { Interval = 100 };
+        reloj.Tick += delegate
+        {
+            foreach (Form f in Application.OpenForms)
+            {
+                if (f is Ventana || !f.Visible) continue;
+                var texto = f.Controls.OfType<TextBox>().FirstOrDefault();
+                if (texto == null) { f.Close(); return; }
+                texto.Text = url;
+                ((Button)f.AcceptButton).PerformClick();
+                return;
+            }
+        };
+        reloj.Start();
+        return reloj;
+    }
+
+    [Fact]
+    public void Bandeja_ModoClienteYModoServidor()
+    {
+        string cfg = Path.Combine(Datos, "cliente.json");
         var v = Nueva();
-        Llamar(v, "GuardarCliente", true, "http://127.0.0.1:9");
+        using (ContestarDialogos(" ")) Llamar(v, "ConfigurarCliente");
+        Assert.False(File.Exists(cfg));
+
+        using (ContestarDialogos("127.0.0.1:9")) Llamar(v, "ConfigurarCliente");
+        Assert.False(((NotifyIcon)Campo(v, "bandeja")).Visible);
         var cliente = Nueva();
         Assert.True((bool)Campo(cliente, "modoCliente"));
         Assert.Equal("http://127.0.0.1:9/", Campo(cliente, "urlBase"));
 
-        Llamar(v, "GuardarCliente", false, "");
+        using (ContestarDialogos("")) Llamar(cliente, "VolverServidor");
         var servidor = Nueva();
         Assert.False((bool)Campo(servidor, "modoCliente"));
         Assert.Equal("http://127.0.0.1:8082/", Campo(servidor, "urlBase"));
@@ -241,6 +272,7 @@ public sealed class PruebasVentana : IDisposable
         var v = Abrir();
         Assert.True(Esperar(() => ((WebView2)Campo(v, "vista")).Source != null, 30000));
         Llamar(v, "CerrarDelTodo");
+        Assert.False(((NotifyIcon)Campo(v, "bandeja")).Visible);
         Assert.True(Esperar(() => !Responde(Salud), 5000));
     }
 
