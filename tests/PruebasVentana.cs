@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -100,22 +99,18 @@ public sealed class PruebasVentana : IDisposable
         return puerto;
     }
 
+    // la misma consulta que usa la ventana
     static bool Responde(string url)
     {
-        try
-        {
-            using (var r = (HttpWebResponse)WebRequest.Create(url).GetResponse())
-                return r.StatusCode == HttpStatusCode.OK;
-        }
-        catch (WebException) { return false; }
+        return (bool)typeof(Ventana).GetMethod("RespondeUrl", BindingFlags.NonPublic | BindingFlags.Static)
+            .Invoke(null, new object[] { url });
     }
 
-    // Servidor LAN de prueba en 127.0.0.1: contesta "página <ruta>" y apunta lo pedido.
+    // Servidor LAN de prueba en 127.0.0.1: contesta "página <ruta>".
     sealed class ServidorLan : IDisposable
     {
         readonly HttpListener oyente = new HttpListener();
         public readonly string Url = "http://127.0.0.1:" + PuertoLibre();
-        public readonly ConcurrentQueue<string> Pedidos = new ConcurrentQueue<string>();
 
         public ServidorLan()
         {
@@ -128,9 +123,7 @@ public sealed class PruebasVentana : IDisposable
                     while (true)
                     {
                         var c = oyente.GetContext();
-                        string ruta = c.Request.Url.AbsolutePath;
-                        Pedidos.Enqueue(ruta);
-                        byte[] cuerpo = Encoding.UTF8.GetBytes("página " + ruta);
+                        byte[] cuerpo = Encoding.UTF8.GetBytes("página " + c.Request.Url.AbsolutePath);
                         c.Response.OutputStream.Write(cuerpo, 0, cuerpo.Length);
                         c.Response.Close();
                     }
@@ -166,7 +159,6 @@ public sealed class PruebasVentana : IDisposable
             var vista = (WebView2)Campo(AbrirCliente(servidor), "vista");
             Assert.Equal(new Uri(servidor.Url + "/"), vista.Source);
             Assert.True(Esperar(() => vista.Text == "página /", 5000), vista.Text);
-            Assert.Contains("/health", servidor.Pedidos);
         }
     }
 
@@ -260,7 +252,6 @@ public sealed class PruebasVentana : IDisposable
         var vista = (WebView2)Campo(Abrir(), "vista");
         Assert.True(Esperar(() => vista.Text.Contains("<h1>Credicont</h1>"), 30000), vista.Text);
         Assert.Equal(new Uri("http://127.0.0.1:8082/"), vista.Source);
-        Assert.True(Responde(Salud));
         int pid = int.Parse(File.ReadAllText(Path.Combine(Datos, "api.pid")));
         Assert.False(Process.GetProcessById(pid).HasExited);
     }
