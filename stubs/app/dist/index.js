@@ -10,7 +10,7 @@ fs.mkdirSync(process.env.CREDICONT_HOME, { recursive: true });
 fs.writeFileSync(path.join(process.env.CREDICONT_HOME, 'api.pid'), String(process.pid));
 
 http.createServer((req, res) => {
-    const ruta = decodeURIComponent(req.url.split('?')[0]);
+    const ruta = req.url.split('?')[0];
     if (req.method === 'GET' && ruta === '/health') {
         res.end('ok');
     } else if (req.method === 'POST' && ruta === '/sistema/cerrar') {
