@@ -98,7 +98,7 @@ internal sealed class Ventana : Form
     }
 
     bool modoCliente;
-    string urlBase = "http://127.0.0.1:8082/";
+    string urlBase;
 
     string RutaCliente() { return Path.Combine(datos, "cliente.json"); }
 
